@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace SelveRex
+{
+    public class Progress : ProgressBar
+    {
+    }
+}
