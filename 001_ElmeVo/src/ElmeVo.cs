@@ -66,7 +66,7 @@ namespace ElmeVo
             RegistryKey AC;
             string strPath;
             
-            HKLM = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+            HKLM = Registry.LocalMachine;
             //checks if computer is 32 or 64 bit - different registry directories
             Int32 IntPtrSize = (Int32)System.IntPtr.Size;
 	        if (IntPtrSize == 4)

@@ -99,7 +99,7 @@ namespace SelveRex
         {
             try
             {
-                Microsoft.Win32.RegistryKey BaseKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
+                Microsoft.Win32.RegistryKey BaseKey = Microsoft.Win32.Registry.LocalMachine;
                 int bit = IntPtr.Size;
                 string P;
                 if (bit == 4)
