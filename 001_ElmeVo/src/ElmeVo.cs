@@ -100,7 +100,7 @@ namespace ElmeVo
             DashboardPath = AC.GetValue ("Dashboard");
             if (DashboardPath == null || DashboardPath.ToString () == "") {
                 DashboardPath = System.Environment.CurrentDirectory + "\\Dashboard";
-                AC.SetValue ("Dashboard", ReportPath);
+                AC.SetValue ("Dashboard", DashboardPath);
             }
             
             int i = 1;
