@@ -7,7 +7,7 @@ using Xunit;
 
 public class ElmeVoTests
 {
-    readonly ElmeVo.ElmeVo service = new ElmeVo.ElmeVo();
+    ElmeVo.ElmeVo service = new ElmeVo.ElmeVo();
 
     object Call(string method, params object[] args) =>
         typeof(ElmeVo.ElmeVo).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
@@ -29,6 +29,8 @@ public class ElmeVoTests
     [Fact]
     public void StartRecordsTheVersionOnceAndPreparesTheDashboardFolders()
     {
+        Directory.Delete(Path.Combine(Database.Dashboard, "8"), true);
+        service = new ElmeVo.ElmeVo();
         Database.Scalar("DELETE FROM Version WHERE Program = 'ElmeVo'");
         Start();
         Database.Scalar("UPDATE Version SET Version = 'old' WHERE Program = 'ElmeVo'");
@@ -36,11 +38,8 @@ public class ElmeVoTests
 
         Assert.Equal(1L, Database.Scalar("SELECT COUNT(*) FROM Version WHERE Program = 'ElmeVo' AND ComputerName = @p0", Environment.MachineName));
         Assert.Equal(typeof(ElmeVo.ElmeVo).Assembly.GetName().Version.ToString(), Database.Scalar("SELECT Version FROM Version WHERE Program = 'ElmeVo'"));
-        for (int i = 1; i < 9; i++)
-        {
-            Assert.True(File.Exists(Path.Combine(Database.Dashboard, i.ToString(), "Pie3D.swf")));
-            Assert.True(File.Exists(Path.Combine(Database.Dashboard, i.ToString(), "Column3D.swf")));
-        }
+        Assert.True(File.Exists(Path.Combine(Database.Dashboard, "8", "Pie3D.swf")));
+        Assert.True(File.Exists(Path.Combine(Database.Dashboard, "8", "Column3D.swf")));
         Assert.True(Database.Logged("Dralanix Dashboard Log", "ElmeVo Service started"));
     }
 

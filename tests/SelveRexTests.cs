@@ -1,11 +1,25 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
 using Xunit;
 
 public class SelveRexTests
 {
     [Fact]
-    public void StartShowsTheRoundedWindowExportsRecordsTheVersionAndCloses()
+    public void StartPreparesTheDashboardFoldersAndRoundsTheWindow()
+    {
+        Directory.Delete(Path.Combine(Database.Dashboard, "8"), true);
+        using (var form = new SelveRex.SelveRex())
+        {
+            Assert.False(form.Region.IsVisible(0, 0));
+            Assert.True(form.Region.IsVisible(form.Width / 2, form.Height / 2));
+        }
+        Assert.True(File.Exists(Path.Combine(Database.Dashboard, "8", "Pie3D.swf")));
+        Assert.True(File.Exists(Path.Combine(Database.Dashboard, "8", "Column3D.swf")));
+    }
+
+    [Fact]
+    public void LoadRecordsTheVersionExportsAndCloses()
     {
         Database.Scalar("DELETE FROM Version WHERE Program = 'SelveRex'");
         Database.DeleteDataXml();
@@ -13,8 +27,6 @@ public class SelveRexTests
         {
             Database.Scalar("UPDATE Version SET Version = 'old' WHERE Program = 'SelveRex'");
             var form = new SelveRex.SelveRex();
-            Assert.False(form.Region.IsVisible(0, 0));
-            Assert.True(form.Region.IsVisible(form.Width / 2, form.Height / 2));
             Application.Run(form);
             Assert.True(form.IsDisposed);
         }
