@@ -7,7 +7,7 @@ dotnet build Dralanix.slnx
 /etc/init.d/mariadb start
 rm -rf .run
 export MONO_IOMAP=all MONO_REGISTRY_PATH=$PWD/.run/registry MONO_EVENTLOG_TYPE=local:$PWD/.run/eventlog
-export DRALANIX_DIR=$PWD/.run DRALANIX_DB=DralanixTest DRALANIX_SERVER=127.0.0.1,14330
+export DRALANIX_DIR=$PWD/.run DRALANIX_DB=DralanixTest DRALANIX_LOGIN=dralanix_test DRALANIX_SERVER=127.0.0.1,14330
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14330 &
 trap "kill $!" EXIT
 bash stubs/setup.sh
