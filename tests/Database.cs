@@ -14,6 +14,7 @@ static class Database
 {
     static readonly RegistryKey Paths = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\Dralanix\Paths");
     public static readonly string Dashboard = Paths.GetValue("Dashboard").ToString();
+    // The service's constructor builds the connection string that Scalar takes from it.
     static readonly ElmeVo.ElmeVo Service = new ElmeVo.ElmeVo();
 
     public static object Scalar(string sql, params object[] values)
