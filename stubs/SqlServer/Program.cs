@@ -44,7 +44,7 @@ class Session(NetworkStream stream, string mariaDb)
                 else if (type == 0x10)
                     Login(data);
                 else if (type == 0x01)
-                    Execute(Encoding.Unicode.GetString(data, BitConverter.ToInt32(data, 0), data.Length - BitConverter.ToInt32(data, 0)), new(), false);
+                    Execute(Encoding.Unicode.GetString(data[BitConverter.ToInt32(data, 0)..]), new(), false);
                 else if (type == 0x03)
                     Rpc(data);
             }
@@ -135,9 +135,9 @@ class Session(NetworkStream stream, string mariaDb)
                 throw new IOException("Only NVARCHAR parameters are supported.");
             bool plp = BitConverter.ToUInt16(data, at + 1) == 0xFFFF;
             at += 8;
-            var value = new MemoryStream();
             if (plp)
             {
+                var value = new MemoryStream();
                 bool isNull = BitConverter.ToUInt64(data, at) == ulong.MaxValue;
                 at += 8;
                 for (int chunk = isNull ? 0 : BitConverter.ToInt32(data, at); chunk > 0; chunk = BitConverter.ToInt32(data, at))
