@@ -12,4 +12,5 @@ dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14330 &
 trap "kill $!" EXIT
 bash stubs/setup.sh
 until (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null; do sleep 0.2; done
-timeout 5m xvfb-run -a dotnet test Dralanix.slnx --no-build
+# -ac: the test host runs in its own folder, where a cookie file under a relative TMPDIR is not found.
+timeout 5m xvfb-run -a -s -ac dotnet test Dralanix.slnx --no-build
