@@ -12,7 +12,7 @@ using Xunit;
 // The set-up of stubs/setup.sh, read through the registry and the SQL Server stand-in as the programs read them.
 static class Database
 {
-    static readonly RegistryKey Paths = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\Dralanix\Paths");
+    public static readonly RegistryKey Paths = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\Dralanix\Paths", true);
     public static readonly string Dashboard = Paths.GetValue("Dashboard").ToString();
     // The service's constructor builds the connection string that Scalar takes from it.
     static readonly ElmeVo.ElmeVo Service = new ElmeVo.ElmeVo();

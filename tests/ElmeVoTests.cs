@@ -30,7 +30,10 @@ public class ElmeVoTests
     public void StartRecordsTheVersionOnceAndPreparesTheDashboardFolders()
     {
         Directory.Delete(Path.Combine(Database.Dashboard, "8"), true);
+        Database.Paths.SetValue("Dashboard", "");
+        Environment.CurrentDirectory = Path.GetDirectoryName(Database.Dashboard);
         service = new ElmeVo.ElmeVo();
+        Assert.Equal(Environment.CurrentDirectory + "\\Dashboard", Database.Paths.GetValue("Dashboard"));
         Database.Scalar("DELETE FROM Version WHERE Program = 'ElmeVo'");
         Start();
         Database.Scalar("UPDATE Version SET Version = 'old' WHERE Program = 'ElmeVo'");
@@ -57,7 +60,7 @@ public class ElmeVoTests
     }
 
     [Fact]
-    public void TickExportsNothingOnTheStartDayNorOnAnotherComputer()
+    public void TickExportsNothingOnTheStartDayNorOnAnotherComputerNorWithoutOne()
     {
         Database.DeleteDataXml();
         Call("OnElapsedTime", (object)null);
@@ -65,14 +68,18 @@ public class ElmeVoTests
         try
         {
             Tick();
+            Database.Scalar("DELETE FROM Company");
+            Tick();
         }
         finally
         {
-            Database.Scalar("UPDATE Company SET DesignComp = @p0", Environment.MachineName);
+            Database.Scalar("DELETE FROM Company");
+            Database.Scalar("INSERT Company (DesignComp) VALUES (@p0)", Environment.MachineName);
         }
 
         Assert.Null(Database.DataXml(1));
         Assert.Equal(0, Database.Scalar("SELECT Finished FROM CustomDashboard"));
+        Assert.True(Database.Logged("Dralanix Dashboard Log", "ElmeVo error: "));
     }
 
     [Fact]

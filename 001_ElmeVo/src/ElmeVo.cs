@@ -148,12 +148,12 @@ namespace ElmeVo
                 string strVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
                 SqlConnection conVersion = new SqlConnection(strConString);
-                SqlCommand cmdVersion = new SqlCommand("SELECT COUNT(*) FROM Version WHERE Program = 'ElmeVo'", conVersion);
+                SqlCommand cmdVersion = new SqlCommand("SELECT COUNT(*) FROM Version WHERE Program = 'ElmeVo' AND ComputerName = @ComputerName", conVersion);
+                cmdVersion.Parameters.AddWithValue("@ComputerName", Environment.MachineName);
                 conVersion.Open();
                 int VersionCount = Convert.ToInt32(cmdVersion.ExecuteScalar());
                 conVersion.Close();
                 cmdVersion.CommandText = "";
-                cmdVersion.Parameters.AddWithValue("@ComputerName", Environment.MachineName);
                 cmdVersion.Parameters.AddWithValue("@Version", strVersion);
                 if (VersionCount == 0)
                     cmdVersion.CommandText = "INSERT Version (Program, ComputerName, Version, LastStartup) VALUES ('ElmeVo', @ComputerName, @Version, GETDATE())";
@@ -176,14 +176,14 @@ namespace ElmeVo
                 // at the same time (Without running in restart mode)
                 if (DateTime.Today.AddMinutes(minutesToStart) > DateTime.Now)
                     lastRunDate = DateTime.Today.AddDays(-1);
-
-                // Setup separate thread to handle elapsed time checking.
-                timerExportDashboard = new System.Threading.Timer(OnElapsedTime, null, 1000, 1000);
             }
             catch(Exception ex)
             {
                 AutoDashboardLog.WriteEntry("Error starting ElmeVo service: " + ex.Message + Environment.NewLine + ex.StackTrace, EventLogEntryType.Error);
             }
+
+            // Setup separate thread to handle elapsed time checking.
+            timerExportDashboard = new System.Threading.Timer(OnElapsedTime, null, 1000, 1000);
         }
 
         protected override void OnStop()
@@ -194,13 +194,13 @@ namespace ElmeVo
         private void OnElapsedTime(object source)
         {
             // Handling Timed Events
-            SqlConnection consDesignComp = new SqlConnection(strConString);
-            SqlCommand cmdDesignComp = new SqlCommand("SELECT DesignComp FROM Company",consDesignComp);
-            consDesignComp.Open();
-            string strDesignComp = cmdDesignComp.ExecuteScalar().ToString();
-            consDesignComp.Close();
             try
             {
+                SqlConnection consDesignComp = new SqlConnection(strConString);
+                SqlCommand cmdDesignComp = new SqlCommand("SELECT DesignComp FROM Company",consDesignComp);
+                consDesignComp.Open();
+                string strDesignComp = cmdDesignComp.ExecuteScalar().ToString();
+                consDesignComp.Close();
                 if(strDesignComp == Environment.MachineName)
                 { // If this is not the dashboard computer, no need to update the dashboard
                     if (DateTime.Today.AddMinutes(minutesToStart) < DateTime.Now && DateTime.Today > lastRunDate)
@@ -234,13 +234,13 @@ namespace ElmeVo
         
         private void GenerateReport ()
         {
+            SqlConnection consReport= new SqlConnection(strConString);
             try
             {
 		        try
 		        {
 			        AutoDashboardLog.WriteEntry ("Generating dashboard files.", EventLogEntryType.Information);
 
-			        SqlConnection consReport= new SqlConnection(strConString);
 			        SqlCommand cmdReport = new SqlCommand("SELECT RecordID, Name, Dashboard FROM Report " +
 					        "WHERE MyGroup = 'Dashboard' AND Dashboard BETWEEN 1 AND 8", consReport);
 			        consReport.Open();
@@ -286,6 +286,7 @@ namespace ElmeVo
                             options.ExportDestinationOptions = diskOptions;
 
                             document.Export (options);
+                            document.Close ();
 
 				        }
 			        }
@@ -306,6 +307,7 @@ namespace ElmeVo
 	        }
 	        finally
 	        {
+		        consReport.Close();
 		        AutoDashboardLog.WriteEntry ("Dashboard file generation successful.");
 	        }
         }

@@ -68,5 +68,10 @@ namespace CrystalDecisions.CrystalReports.Engine
                 }
             }
         }
+
+        public void Close()
+        {
+            query = null;
+        }
     }
 }
