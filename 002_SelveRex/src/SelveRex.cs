@@ -201,6 +201,7 @@ namespace SelveRex
                         diskfileDest.DiskFileName = xmlFormat;
                         exportOptions.ExportDestinationOptions = diskfileDest;
                         report.Export(exportOptions);
+                        report.Close();
                     }
                 }
                 dr.Close();
@@ -209,6 +210,10 @@ namespace SelveRex
             catch (Exception ex)
             {
                 MessageBox.Show("Error: " + ex.Message, "Dralanix Dashboard Error");
+            }
+            finally
+            {
+                conn.Close();
             }
         }
 
