@@ -36,7 +36,9 @@ namespace ElmeVo
                 System.Diagnostics.EventLog logInstall = new System.Diagnostics.EventLog();
                 logInstall.Source = strSource;
                 logInstall.WriteEntry("The service could not be started. Please start the service manually. Error: " + ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                logInstall.Dispose();
             }
+            service.Dispose();
         }
     }
 }
