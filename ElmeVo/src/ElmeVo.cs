@@ -68,8 +68,7 @@ namespace ElmeVo
             
             HKLM = Registry.LocalMachine;
             //checks if computer is 32 or 64 bit - different registry directories
-            Int32 IntPtrSize = (Int32)System.IntPtr.Size;
-	        if (IntPtrSize == 4)
+	        if (IntPtr.Size == 4)
 	        {
 		        strPath = @"Software\Dralanix\Paths";
 	        }
@@ -103,16 +102,12 @@ namespace ElmeVo
                 AC.SetValue ("Dashboard", DashboardPath);
             }
             
-            int i = 1;
-	        for (i = 1; i<9; i++)
+	        for (int i = 1; i<9; i++)
 	        {
 		        DirectoryInfo d = new DirectoryInfo (DashboardPath.ToString () + "\\" + i.ToString ());
 		        if (!d.Exists) {
 			        d = Directory.CreateDirectory(DashboardPath.ToString () + "\\" + i.ToString ());
 		        }
-		
-		        FileInfo source_swf = new FileInfo (DashboardPath.ToString () + "\\Dashboard" + "\\Flash\\Pie3D.swf");
-		        FileInfo source2_swf = new FileInfo (DashboardPath.ToString () + "\\Dashboard" + "\\Flash\\Column3D.swf");
 		
 		        FileInfo target_swf = new FileInfo (DashboardPath.ToString () + "\\" + i.ToString () + "\\Pie3D.swf");
 		        FileInfo target2_swf = new FileInfo (DashboardPath.ToString () + "\\" + i.ToString () + "\\Column3D.swf");
@@ -264,7 +259,7 @@ namespace ElmeVo
 					        ConInf.ConnectionInfo.DatabaseName = DBName.ToString ();
 
 					        ReportDocument document = new CrystalDecisions.CrystalReports.Engine.ReportDocument();
-					        document.Load ((ReportPath.ToString () + "\\" + sqlDrReport.GetString (1)).ToString ());
+					        document.Load (ReportPath.ToString () + "\\" + sqlDrReport.GetString (1));
 
 					        document.SetDatabaseLogon (login.ToString (), decryptedPW, Server.ToString(), DBName.ToString());
 
@@ -273,12 +268,10 @@ namespace ElmeVo
 						        document.Database.Tables[i].ApplyLogOnInfo(ConInf);
 					        }
 
-					        ExportFormatType format = new ExportFormatType ();
-                            format = ExportFormatType.Text;
-					        string path = (DashboardPath.ToString () + "\\" + sqlDrReport.GetInt32 (2).ToString ()).ToString () + "\\" + "data.xml";
+					        string path = DashboardPath.ToString () + "\\" + sqlDrReport.GetInt32 (2).ToString () + "\\data.xml";
 
                             ExportOptions options = new ExportOptions ();
-                            options.ExportFormatType = format;
+                            options.ExportFormatType = ExportFormatType.Text;
 
                             DiskFileDestinationOptions diskOptions = new DiskFileDestinationOptions();
                             options.ExportDestinationType = ExportDestinationType.DiskFile;
@@ -292,10 +285,9 @@ namespace ElmeVo
 			        }
 			        sqlDrReport.Close();
                     consReport.Close();
-                    string strMAEcomputer = Environment.MachineName;
                     SqlConnection consMAEDashboard = new SqlConnection(strConString);
                     SqlCommand cmdMAEDashboard = new SqlCommand("UPDATE CustomDashboard SET Finished = 1 WHERE ComputerName = @ComputerName", consMAEDashboard);
-                    cmdMAEDashboard.Parameters.AddWithValue("@ComputerName", strMAEcomputer);
+                    cmdMAEDashboard.Parameters.AddWithValue("@ComputerName", Environment.MachineName);
                     consMAEDashboard.Open();
                     cmdMAEDashboard.ExecuteNonQuery();
                     consMAEDashboard.Close();
