@@ -100,13 +100,12 @@ namespace SelveRex
             try
             {
                 Microsoft.Win32.RegistryKey BaseKey = Microsoft.Win32.Registry.LocalMachine;
-                int bit = IntPtr.Size;
-                string P;
-                if (bit == 4)
-                    P = @"Software\Dralanix\Paths";
+                string strPath;
+                if (IntPtr.Size == 4)
+                    strPath = @"Software\Dralanix\Paths";
                 else
-                    P = @"Software\Wow6432Node\Dralanix\Paths";
-                Microsoft.Win32.RegistryKey hive = BaseKey.OpenSubKey(P, true);
+                    strPath = @"Software\Wow6432Node\Dralanix\Paths";
+                Microsoft.Win32.RegistryKey hive = BaseKey.OpenSubKey(strPath, true);
                 Server = hive.GetValue("SERVER");
                 DBName = hive.GetValue("DATABASENAME");
                 login = hive.GetValue("LOGIN");
@@ -135,16 +134,14 @@ namespace SelveRex
                         folder = Directory.CreateDirectory(DashboardPath.ToString() + "\\" + i.ToString());
                     }
 
-                    FileInfo piePath = new FileInfo(DashboardPath.ToString() + "\\Dashboard\\Flash\\Pie3D.swf");
-                    FileInfo columnPath = new FileInfo(DashboardPath.ToString() + "\\Dashboard\\Flash\\Column3D.swf");
-                    FileInfo piepath2 = new FileInfo(DashboardPath.ToString() + "\\" + i.ToString() + "\\Pie3D.swf");
-                    FileInfo columnpath2 = new FileInfo(DashboardPath.ToString() + "\\" + i.ToString() + "\\Column3D.swf");
-                    if (!piepath2.Exists)
+                    FileInfo pieTarget = new FileInfo(DashboardPath.ToString() + "\\" + i.ToString() + "\\Pie3D.swf");
+                    FileInfo columnTarget = new FileInfo(DashboardPath.ToString() + "\\" + i.ToString() + "\\Column3D.swf");
+                    if (!pieTarget.Exists)
                     {
                         System.IO.File.Copy(DashboardPath.ToString() + "\\Flash\\Pie3D.swf", DashboardPath.ToString() + "\\" + i.ToString() + "\\Pie3D.swf");
                     }
 
-                    if (!columnpath2.Exists)
+                    if (!columnTarget.Exists)
                     {
                         System.IO.File.Copy(DashboardPath.ToString() + "\\Flash\\Column3D.swf", DashboardPath.ToString() + "\\" + i.ToString() + "\\Column3D.swf");
                     }
@@ -191,14 +188,12 @@ namespace SelveRex
                             report.Database.Tables[i].ApplyLogOnInfo(tableLogOnInfo);
                         }
 
-                        ExportFormatType XML = ExportFormatType.NoFormat;
-                        XML = ExportFormatType.Text;
-                        string xmlFormat = DashboardPath.ToString() + "\\" + dr.GetInt32(2).ToString() + "\\data.xml";
+                        string path = DashboardPath.ToString() + "\\" + dr.GetInt32(2).ToString() + "\\data.xml";
                         ExportOptions exportOptions = new ExportOptions();
-                        exportOptions.ExportFormatType = XML;
+                        exportOptions.ExportFormatType = ExportFormatType.Text;
                         DiskFileDestinationOptions diskfileDest = new DiskFileDestinationOptions();
                         exportOptions.ExportDestinationType = CrystalDecisions.Shared.ExportDestinationType.DiskFile;
-                        diskfileDest.DiskFileName = xmlFormat;
+                        diskfileDest.DiskFileName = path;
                         exportOptions.ExportDestinationOptions = diskfileDest;
                         report.Export(exportOptions);
                         report.Close();
@@ -286,13 +281,12 @@ namespace SelveRex
                 else
                 {
                     startAppProcessing();
-                    string computer = Environment.MachineName;
-                    SqlConnection connNP = new SqlConnection(strConString);
-                    SqlCommand cmdNP = new SqlCommand("UPDATE CustomDashboard SET Finished = 1 WHERE ComputerName = @ComputerName", connNP);
-                    cmdNP.Parameters.AddWithValue("@ComputerName", computer);
-                    connNP.Open();
-                    cmdNP.ExecuteNonQuery();
-                    connNP.Close();
+                    SqlConnection connDashboard = new SqlConnection(strConString);
+                    SqlCommand cmdDashboard = new SqlCommand("UPDATE CustomDashboard SET Finished = 1 WHERE ComputerName = @ComputerName", connDashboard);
+                    cmdDashboard.Parameters.AddWithValue("@ComputerName", Environment.MachineName);
+                    connDashboard.Open();
+                    cmdDashboard.ExecuteNonQuery();
+                    connDashboard.Close();
                     this.Close();
                 }
             }
