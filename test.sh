@@ -13,4 +13,5 @@ trap "kill $!" EXIT
 bash stubs/setup.sh
 until (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null; do sleep 0.2; done
 # -ac: the test host runs in its own folder, where a cookie file under a relative TMPDIR is not found.
-timeout 5m xvfb-run -a -s -ac dotnet test Dralanix.slnx --no-build
+# -noreset: without it, about one run in twenty could not open the display.
+timeout 5m xvfb-run -a -s "-ac -noreset" dotnet test Dralanix.slnx --no-build
